@@ -17,5 +17,49 @@ namespace HyperDeck.Properties
 				return defaultInstance;
 			}
 		}
+
+		[global::System.Configuration.ApplicationScopedSettingAttribute()]
+		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("127.0.0.1")]
+		public string Address
+		{
+			get
+			{
+				return ((string)(this["Address"]));
+			}
+		}
+
+		[global::System.Configuration.ApplicationScopedSettingAttribute()]
+		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("9993")]
+		public int Port
+		{
+			get
+			{
+				return ((int)(this["Port"]));
+			}
+		}
+
+		[global::System.Configuration.ApplicationScopedSettingAttribute()]
+		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("HyperDeck")]
+		public string Product
+		{
+			get
+			{
+				return ((string)(this["Product"]));
+			}
+		}
+
+		[global::System.Configuration.ApplicationScopedSettingAttribute()]
+		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("1.6")]
+		public string ProtocolVersion
+		{
+			get
+			{
+				return ((string)(this["ProtocolVersion"]));
+			}
+		}
 	}
 }

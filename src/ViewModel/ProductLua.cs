@@ -181,10 +181,10 @@ namespace HyperDeck.ViewModel
             List<MessageObject> l;
             // Several messages may share one protocol parameter. A single reply value then fans
             // out to every message in the list.
-            if (!paramToMessage.TryGetValue(m.Paramter, out l))
+            if (!paramToMessage.TryGetValue(m.Parameter, out l))
             {
                 l = new List<MessageObject>();
-                paramToMessage.Add(m.Paramter, l);
+                paramToMessage.Add(m.Parameter, l);
             }
             l.Add(m);
         }
@@ -262,8 +262,17 @@ namespace HyperDeck.ViewModel
             {
                 return null;
             }
-            
-            return null;
+            List<ICommandWithArguments> Commands = new List<ICommandWithArguments>();
+            LuaResult result = dlua.EndCommands();
+            LuaTable table = result[0] as LuaTable;
+            if (table != null)
+            {
+                foreach (KeyValuePair<object, object> kvp in table.Values)
+                {
+                    Commands.Add(new Command(kvp.Value.ToString()));
+                }
+            }
+            return Commands;
         }
 
         #region Events
@@ -346,6 +355,7 @@ namespace HyperDeck.ViewModel
         {
             foreach (object text in texts)
             {
+                System.Diagnostics.Trace.WriteLine(text);
             }
         }
 

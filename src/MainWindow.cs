@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Drawing;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using HyperDeck.UserControls;
@@ -41,22 +40,20 @@ namespace HyperDeck
                         AddMessage(m);
             };
 
-            // The history changes on the comms threads: its items are copied there and shown on
-            // the window's thread.
+            // The history changes on the comms threads: each change is posted, in order, to the
+            // window's thread and made there to the list (the oldest dropped, the newest added).
             ListBox historyList = new ListBox { Dock = DockStyle.Bottom, Height = 220, HorizontalScrollbar = true };
             SynchronizationContext context = SynchronizationContext.Current;
-            ((INotifyCollectionChanged)history).CollectionChanged += (sender, e) =>
+            ((INotifyCollectionChanged)history).CollectionChanged += (sender, e) => context.Post(x =>
             {
-                object[] items = history.Select(s => (object)s.Replace("\r\n", "  ")).ToArray();
-                context.Post(x =>
+                if (e.OldItems != null)
+                    historyList.Items.RemoveAt(e.OldStartingIndex);
+                if (e.NewItems != null)
                 {
-                    historyList.BeginUpdate();
-                    historyList.Items.Clear();
-                    historyList.Items.AddRange(items);
-                    historyList.TopIndex = items.Length - 1;
-                    historyList.EndUpdate();
-                }, null);
-            };
+                    historyList.Items.Add(((string)e.NewItems[0]).Replace("\r\n", "  "));
+                    historyList.TopIndex = historyList.Items.Count - 1;
+                }
+            }, null);
 
             Label error = new Label { Dock = DockStyle.Top, AutoSize = true, ForeColor = Color.Red, Text = product.ErrorMessage, Visible = product.LuaLoadFail };
 

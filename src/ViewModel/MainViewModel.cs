@@ -17,7 +17,6 @@ namespace HyperDeck.ViewModel
         private readonly Networking networking;
         private readonly ProductLua product;
         private readonly MessageObject comms;
-        private readonly SynchronizationContext context;
         private readonly System.Timers.Timer pingTimer = new System.Timers.Timer();
 
         public MainViewModel(Networking networking, ProductLua product, MessageObject comms, SynchronizationContext context)
@@ -25,7 +24,6 @@ namespace HyperDeck.ViewModel
             this.networking = networking;
             this.product = product;
             this.comms = comms;
-            this.context = context;
 
             product.OnSendCommand += (sender, ic) => networking.Send(ic);
             product.OnSetPingLength += product_OnSetPingLength;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using HyperDeck.Model.Extensions;
 
 namespace HyperDeck.Model.Protocol
 {

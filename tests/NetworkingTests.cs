@@ -89,6 +89,21 @@ namespace HyperDeck.Tests
         }
 
         [Fact]
+        public void RepliesArriveWithNoCommsWatcher()
+        {
+            TcpListener own = new TcpListener(IPAddress.Loopback, 0);
+            own.Start();
+            Networking quiet = new Networking(new CommsSettings("127.0.0.1", ((IPEndPoint)own.LocalEndpoint).Port));
+            quiet.Receive += (n, r) => replies.Add(r);
+            quiet.Connect();
+            Write(own.AcceptTcpClient(), ConnectionInfo);
+            IResponse info;
+            Assert.True(replies.TryTake(out info, 3000));
+            quiet.Dispose();
+            own.Stop();
+        }
+
+        [Fact]
         public void RejectedFirstReplyReconnects()
         {
             Write(Accept(), "120 connection rejected\r\n");

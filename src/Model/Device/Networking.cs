@@ -41,6 +41,10 @@ namespace HyperDeck.Model.Device
         /// Determines if currently waiting for a response from a command sent
         /// </summary>
         private bool waitingForResponse = false;
+        /// <summary>
+        /// When the command now awaiting its reply was sent
+        /// </summary>
+        private DateTime sentAt;
 
         /// <summary>
         /// Response message system
@@ -125,7 +129,8 @@ namespace HyperDeck.Model.Device
             }
 
             // Every state other than Connected goes straight to watchers.
-            CommsChange(this, commsStatus);
+            if (CommsChange != null)
+                CommsChange(this, commsStatus);
         }
 
         /// <summary>
@@ -135,23 +140,32 @@ namespace HyperDeck.Model.Device
         /// <param name="e"></param>
         private void messageTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
-            messageHistory.Add("Response Message Timeout");
-            timeoutCount++;
-            // The timed-out command is not resent. Clearing the flag lets SendNext move on to the
-            // next queued command.
-            waitingForResponse = false;
-            messageTimeout.Stop();
-
-            //comms loss once the timeout limit has been exceeded
-            if (timeoutCount <= TimeoutsBeforeCommsLoss)
+            // The same lock as comms_Receive and SendNext, so a reply and the command it releases
+            // are never split by a timeout.
+            lock (this)
             {
-                // With the default of 3, the 1st to 3rd consecutive timeouts move on to the next
-                // command and the 4th forces a reconnect. Any reply or a new connection resets the
-                // count.
-                SendNext();
+                // A timeout raised before the reply that released the pending command, or before
+                // the command now pending was sent, belongs to neither.
+                if (!waitingForResponse || e.SignalTime <= sentAt)
+                    return;
+                messageHistory.Add("Response Message Timeout");
+                timeoutCount++;
+                // The timed-out command is not resent. Clearing the flag lets SendNext move on to the
+                // next queued command.
+                waitingForResponse = false;
+                messageTimeout.Stop();
+
+                //comms loss once the timeout limit has been exceeded
+                if (timeoutCount <= TimeoutsBeforeCommsLoss)
+                {
+                    // With the default of 3, the 1st to 3rd consecutive timeouts move on to the next
+                    // command and the 4th forces a reconnect. Any reply or a new connection resets the
+                    // count.
+                    SendNext();
+                }
+                else
+                    Reconnect();
             }
-            else
-                Reconnect();
         }
 
         /// <summary>
@@ -261,7 +275,8 @@ namespace HyperDeck.Model.Device
                                 else
                                 {
                                     commsAccepted = true;
-                                    CommsChange(this, commsStatus);
+                                    if (CommsChange != null)
+                                        CommsChange(this, commsStatus);
                                 }
                             }
 
@@ -335,6 +350,7 @@ namespace HyperDeck.Model.Device
                                 // The flag and timer are set after sending. Both are cleared by
                                 // the matching reply or by the timeout.
                                 waitingForResponse = true;
+                                sentAt = DateTime.Now;
                                 messageTimeout.Start();
                             }
                         }
@@ -381,8 +397,8 @@ namespace HyperDeck.Model.Device
         #region IDisposable Members
 
         /// <summary>
-        /// Disconnects only when connected. Clearing comms afterwards turns later Connect,
-        /// Disconnect, Reconnect and sends into no-ops.
+        /// Disconnects only when connected, then stops the reply timer and detaches from the comms.
+        /// Clearing comms afterwards turns later Connect, Disconnect, Reconnect and sends into no-ops.
         /// </summary>
         public void Dispose()
         {
@@ -391,6 +407,12 @@ namespace HyperDeck.Model.Device
                 Disconnect();
             }
 
+            messageTimeout.Stop();
+            if (comms != null)
+            {
+                comms.OnConnectionStateChanged -= comms_OnConnectionStateChanged;
+                comms.Receive -= comms_Receive;
+            }
             comms = null;
         }
 

@@ -117,8 +117,7 @@ namespace HyperDeck.ViewModel
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    ResponseCodes rc = ResponseCodes.Unknown;
-                    codes.Add(rc.GetEnum(args[i]));
+                    codes.Add(ResponseCodes.Unknown.GetEnum(args[i]));
                 }
             }
             return codes;
@@ -367,11 +366,9 @@ namespace HyperDeck.ViewModel
                 LuaTable t = l["arguments"] as LuaTable;
                 if (t != null)
                 {
-                    Argument arg;
                     foreach (KeyValuePair<object, object> kvp in t.Values)
                     {
-                        arg = new Argument(kvp.Key.ToString(), kvp.Value.ToString());
-                        c.AddArgument(arg);
+                        c.AddArgument(new Argument(kvp.Key.ToString(), kvp.Value.ToString()));
                     }
                 }
                 return c;

@@ -1,7 +1,6 @@
 using Bncs.Comms;
 using HyperDeck.Model.Extensions;
 using HyperDeck.Model.Protocol;
-using HyperDeck.Properties;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

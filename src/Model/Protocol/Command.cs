@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.CSharp;
-using HyperDeck.Model.Extensions;
 
 namespace HyperDeck.Model.Protocol
 {
     /// <summary>
-    /// Command implements ICommand and is a may command for soring a command with a name
+    /// Command implements ICommandWithArguments and is a simple class for storing a command with a name
     /// This command must be initalised before referencing
     /// </summary>
     internal class Command : ICommandWithArguments

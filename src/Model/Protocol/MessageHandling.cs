@@ -64,8 +64,7 @@ namespace HyperDeck.Model.Protocol
                             arguments.Add(new Argument(lines[i].Substring(0, colon), lines[i].Substring(colon + 1).Trim()));
                     }
                 }
-                ResponseCodes rc = ResponseCodes.Unknown;
-                responses.Add(new Response(rc.GetEnum(int.Parse(m.Groups[1].Value)), arguments, string.Join("\r\n", text)));
+                responses.Add(new Response(ResponseCodes.Unknown.GetEnum(int.Parse(m.Groups[1].Value)), arguments, string.Join("\r\n", text)));
             }
             return responses.Count > 0 ? responses : null;
         }
